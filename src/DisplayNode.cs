@@ -127,8 +127,7 @@ namespace evrelia.Logic.KEBA
                 return;
             }
 
-            string roh = Text.Value ?? "";
-            SendeText(roh);
+            SendeText(Text.Value ?? "");
         }
 
         // ===============================================

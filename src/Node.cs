@@ -344,9 +344,9 @@ namespace evrelia.Logic.KEBA
 
             LeistungW.Value = Math.Round(LeseU32(client, R_LEISTUNG) / 1000.0, 1);
 
-            SpannungL1V.Value = (double)LeseU32(client, R_SPANNUNG_L1);
-            SpannungL2V.Value = (double)LeseU32(client, R_SPANNUNG_L2);
-            SpannungL3V.Value = (double)LeseU32(client, R_SPANNUNG_L3);
+            SpannungL1V.Value = LeseU32(client, R_SPANNUNG_L1);
+            SpannungL2V.Value = LeseU32(client, R_SPANNUNG_L2);
+            SpannungL3V.Value = LeseU32(client, R_SPANNUNG_L3);
 
             LeistungsfaktorProzent.Value = Math.Round(LeseU32(client, R_LEISTUNGSFAKT) / 10.0, 1);
 
@@ -360,8 +360,8 @@ namespace evrelia.Logic.KEBA
         private long LeseU32(ModbusClient client, int adresse)
         {
             int[] w = client.ReadHoldingRegisters(adresse, 2);
-            long hi = (uint)(w[0] & 0xFFFF);
-            long lo = (uint)(w[1] & 0xFFFF);
+            long hi = w[0] & 0xFFFF;
+            long lo = w[1] & 0xFFFF;
             return (hi << 16) | lo;
         }
 
